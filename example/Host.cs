@@ -27,7 +27,8 @@ public static class Host
         PhotonNetwork.IsMasterClient = true;
     }
 
-    // A floor, the truck, three extraction points (one locked), the two players and two carts.
+    // A floor, the truck, three extraction points (one locked), the two players and two carts; then
+    // the level's first frame.
     public static void LoadLevel()
     {
         SceneManager.LoadScene("Level");
@@ -55,6 +56,7 @@ public static class Host
         TruckScreenText screen = New<TruckScreenText>("Truck Screen", new Vector3(0f, 2f, -22f));
         screen.page = "Executive takeover: find the extraction points before the clock runs out.";
         screen.InitializeTextTyping();
+        Simulation.Run(Time.fixedDeltaTime);
     }
 
     public static PlayerAvatar Avatar(string nickName) =>

@@ -33,7 +33,6 @@ public abstract class Play
             if (field.GetValue(null) is ConfigEntryBase entry)
                 entry.GetType().GetProperty("Value").SetValue(entry, entry.GetType().GetProperty("DefaultValue").GetValue(entry));
         Host.LoadLevel();
-        Simulation.Run(0.1f);
         Loaded.Output.GetStringBuilder().Clear();
     }
 
@@ -44,6 +43,9 @@ public abstract class Play
     protected static void Clear() => Loaded.Output.GetStringBuilder().Clear();
 
     protected static PhysGrabCart Cart => UnityEngine.Object.FindObjectsOfType<PhysGrabCart>().First(c => !c.isSmallCart);
+    protected static Vector3 CartAt => Cart.transform.position;
+    protected static float Flat(Vector3 a, Vector3 b) => Vector3.Distance(new Vector3(a.x, 0f, a.z), new Vector3(b.x, 0f, b.z));
+    protected static ExtractionPoint Point(string name) => GameObject.Find(name).GetComponent<ExtractionPoint>();
 
     // The session log file under the BepInEx root.
     protected static string SessionLog()
