@@ -54,7 +54,9 @@ internal static class PathPlanner
                 // Both ends must sample onto this filter's mesh, or the mesh is skipped.
                 if (!Sample(from, f, out var a) || !Sample(to, f, out var b)) continue;
                 if (!NavMesh.CalculatePath(a, b, f, NavPath) || NavPath.status == NavMeshPathStatus.PathInvalid || NavPath.corners.Length < 2) continue;
-                if (NavPath.status == NavMeshPathStatus.PathPartial) TryStartsAround(from, b, f);
+                var corners = new List<Vector3>(NavPath.corners);
+                if (NavPath.status == NavMeshPathStatus.PathComplete) { candidates.Add((corners, f, mname, Length(corners))); continue; }
+                TryStartsAround(from, b, f, mname, candidates);
                 // Leftover is the straight 3D distance from the route's end to the requested goal.
                 float left = (to - NavPath.corners[^1]).magnitude;
                 // Keep the route that ends closest to the goal.
@@ -70,7 +72,7 @@ internal static class PathPlanner
 
             if (candidates.Count > 0)
             {
-                // First candidate whose leftover is within 25% plus 4m of the shortest one.
+                // First candidate whose route length is within 25% plus 4m of the shortest one.
                 float shortest = float.MaxValue;
                 foreach (var c in candidates) shortest = Mathf.Min(shortest, c.leftover);
                 var best = candidates.Find(c => c.leftover <= shortest * 1.25f + 4f);
@@ -123,7 +125,8 @@ internal static class PathPlanner
     /// <summary>
     /// Probes start points around the cart for a complete onward route to the goal.
     /// </summary>
-    private static void TryStartsAround(Vector3 from, Vector3 goal, NavMeshQueryFilter f)
+    private static void TryStartsAround(Vector3 from, Vector3 goal, NavMeshQueryFilter f, string name,
+        List<(List<Vector3> corners, NavMeshQueryFilter f, string name, float leftover)> candidates)
     {
         foreach (var rad in new[] { 1.5f, 3f })
             for (int deg = 0; deg < 8; deg++)
@@ -134,7 +137,12 @@ internal static class PathPlanner
                 if (Mathf.Abs(hit.position.y - from.y) > 0.4f) continue;
                 // Only start points visible from the cart are considered.
                 if (Physics.Linecast(from + Vector3.up * 0.5f, hit.position + Vector3.up * 0.5f, WorldMask, QueryTriggerInteraction.Ignore)) continue;
-                if (NavMesh.CalculatePath(hit.position, goal, f, AltPath) && AltPath.status == NavMeshPathStatus.PathComplete) { }
+                if (NavMesh.CalculatePath(hit.position, goal, f, AltPath) && AltPath.status == NavMeshPathStatus.PathComplete)
+                {
+                    var corners = new List<Vector3>(AltPath.corners);
+                    candidates.Add((corners, f, name, Length(corners)));
+                    return;
+                }
             }
     }
 
