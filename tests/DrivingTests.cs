@@ -32,4 +32,17 @@ public class DrivingTests : Play
         Assert.DoesNotContain("keeping the current one", log);
         Assert.Matches(new Regex("\tplan\tcart=Cart ok .*goal=\\(5\\.0,0\\.0,20\\.0\\)"), log);
     }
+
+    [Fact]
+    public void TheCartIsSlipperyWhileDrivingAndNormalOnceStopped()
+    {
+        PhysGrabCart cart = Cart;
+        Say("Alice", "!cart claim");
+        Say("Alice", "!cart truck");
+        Run(0.5f);
+        Assert.Same(cart.physMaterialSlippery, cart.capsuleColliders[0].material);
+        Say("Alice", "!cart stop");
+        Assert.Same(cart.physMaterialNormal, cart.capsuleColliders[0].material);
+        Assert.Same(cart.physMaterialNormal, cart.cartInside[0].material);
+    }
 }

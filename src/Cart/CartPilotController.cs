@@ -245,7 +245,6 @@ namespace PrivoNex.Cart
 
         private void SetSlippery(bool on)
         {
-            if (!on) return;
             foreach (var c in cart.capsuleColliders)
                 c.material = on ? cart.physMaterialSlippery : cart.physMaterialNormal;
             foreach (var c in cart.cartInside)
