@@ -93,7 +93,7 @@ public static class Host
         body.height = 1.8f;
     }
 
-    static void Cart(string name, Vector3 position, bool small)
+    public static void Cart(string name, Vector3 position, bool small)
     {
         Rigidbody rb = New<Rigidbody>(name, position);
         GameObject go = rb.gameObject;
@@ -101,7 +101,7 @@ public static class Host
         rb.mass = 30f;
         BoxCollider body = go.AddComponent<BoxCollider>();
         body.center = new Vector3(0f, 0.6f, 0f);
-        body.size = small ? new Vector3(0.8f, 0.6f, 1.0f) : new Vector3(1.2f, 0.8f, 1.8f);
+        body.size = small ? new Vector3(0.8f, 0.6f, 1.0f) : new Vector3(1.2f, 0.8f, 2.0f);
         CapsuleCollider wheels = go.AddComponent<CapsuleCollider>();
         wheels.center = new Vector3(0f, 0.2f, 0f);
         wheels.radius = 0.2f;
