@@ -8,7 +8,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force }
 
     public struct LayerMask
     {
@@ -38,16 +37,14 @@ namespace UnityEngine
     {
         public Vector3 velocity, angularVelocity;
         public float mass = 1f;
-        public bool isKinematic;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => velocity += force / mass * Time.fixedDeltaTime;
+        public void AddForce(Vector3 force) => velocity += force / mass * Time.fixedDeltaTime;
     }
 
     public class Collider : Component
     {
         public bool enabled = true, isTrigger;
-        public PhysicMaterial material, sharedMaterial;
+        public PhysicMaterial material;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
@@ -124,7 +121,7 @@ namespace UnityEngine
         {
             foreach (Rigidbody rb in GameObject.All.ToArray().SelectMany(g => g.components.OfType<Rigidbody>().ToArray()))
             {
-                if (rb.destroyed || rb.isKinematic) continue;
+                if (rb.destroyed) continue;
                 rb.transform.position += rb.velocity * Time.fixedDeltaTime;
                 rb.transform.rotation = Quaternion.Euler(0f, rb.angularVelocity.y * Mathf.Rad2Deg * Time.fixedDeltaTime, 0f) * rb.transform.rotation;
             }
