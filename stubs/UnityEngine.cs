@@ -58,7 +58,6 @@ namespace UnityEngine
             transform = (Transform)AddComponent(typeof(Transform));
         }
 
-        public GameObject gameObject => this;
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
@@ -142,8 +141,7 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            var co = new Coroutine { owner = this };
-            co.stack.Push(routine);
+            var co = new Coroutine { owner = this, routine = routine };
             if (co.Step()) Simulation.Coroutines.Add(co);
             return co;
         }
@@ -185,7 +183,7 @@ namespace UnityEngine
             get => parent == null ? localRotation : parent.rotation * localRotation;
             set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
@@ -218,21 +216,15 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal IEnumerator routine;
         internal float resumeAt;
 
         // Runs the routine up to its next yield; false once it has ended.
         internal bool Step()
         {
-            while (stack.Count > 0)
-            {
-                if (!stack.Peek().MoveNext()) { stack.Pop(); continue; }
-                object current = stack.Peek().Current;
-                if (current is IEnumerator nested) { stack.Push(nested); continue; }
-                if (current is WaitForSeconds w) resumeAt = Time.time + w.seconds;
-                return true;
-            }
-            return false;
+            if (!routine.MoveNext()) return false;
+            if (routine.Current is WaitForSeconds w) resumeAt = Time.time + w.seconds;
+            return true;
         }
     }
 

@@ -11,8 +11,7 @@ public class DrivingTests : Play
     public void AnOpenFloorRouteIsPlannedCompleteOnTheComfortableMesh()
     {
         int logged = SessionLog().Length;
-        Say("Alice", "!cart claim");
-        Say("Alice", "!cart truck");
+        ToTheTruck("Alice");
         Run(1f);
         Assert.Contains("Base path on comfortable mesh: 2 corners\n", SessionLog().Substring(logged).Replace("\r", ""));
         Assert.DoesNotContain("not fully reachable", Out);
@@ -37,8 +36,7 @@ public class DrivingTests : Play
     public void TheCartIsSlipperyWhileDrivingAndNormalOnceStopped()
     {
         PhysGrabCart cart = Cart;
-        Say("Alice", "!cart claim");
-        Say("Alice", "!cart truck");
+        ToTheTruck("Alice");
         Run(0.5f);
         Assert.Same(cart.physMaterialSlippery, cart.capsuleColliders[0].material);
         Say("Alice", "!cart stop");
@@ -51,17 +49,11 @@ public class ObstacleTests : Play
 {
     public ObstacleTests(Loaded loaded) : base(loaded) { }
 
-    void ToTheTruck()
-    {
-        Say("Alice", "!cart claim");
-        Say("Alice", "!cart truck");
-    }
-
     [Fact]
     public void ABoxAcrossTheRouteIsRefusedAtPlanningAndTheThirdRefusalStopsTheCart()
     {
         Host.Box("Wall", new Vector3(0f, 1f, -15f), new Vector3(60f, 2f, 0.5f), "Default");
-        ToTheTruck();
+        ToTheTruck("Alice");
         Run(3f);
         Assert.Equal(3, Regex.Matches(Out, "Route rejected: segment .* hits 'Wall'").Count);
         Assert.Contains("cart no way through for me, stopped", Out);
@@ -73,7 +65,7 @@ public class ObstacleTests : Play
     {
         Object.Destroy(GameObject.Find("Floor"));
         Host.Box("Short Floor", new Vector3(0f, -0.5f, 36f), new Vector3(100f, 1f, 100f), "Default");
-        ToTheTruck();
+        ToTheTruck("Alice");
         Run(8f);
         Assert.Contains("cart only route has a drop, stopped", Out);
         Assert.InRange(CartAt.z, -14f, -12f);
@@ -83,7 +75,7 @@ public class ObstacleTests : Play
     public void ADoorOnTheRouteIsSmashed()
     {
         Host.Box("Door", new Vector3(0f, 1f, -15f), new Vector3(1.5f, 2f, 0.2f), "PhysGrabObjectHinge").gameObject.AddComponent<PhysGrabHinge>();
-        ToTheTruck();
+        ToTheTruck("Alice");
         Run(8f);
         Assert.Contains("[door] Door smashed", Out);
         Assert.Contains("cart arrived", Out);
@@ -93,7 +85,7 @@ public class ObstacleTests : Play
     public void APlayerOnTheRouteMakesTheCartYieldUntilTheyStepAside()
     {
         Host.Walk("Bob", 0f, -16f);
-        ToTheTruck();
+        ToTheTruck("Alice");
         Run(4f);
         Assert.Contains("yielding: player 'Bob'", Out);
         Assert.True(CartAt.z > -14f, CartAt.ToString());
@@ -106,7 +98,7 @@ public class ObstacleTests : Play
     public void TheSessionLogGetsTheCartsCommandAndStateLines()
     {
         int logged = SessionLog().Length;
-        ToTheTruck();
+        ToTheTruck("Alice");
         Run(0.1f);
         string log = SessionLog().Substring(logged);
         Assert.Contains("\tcommand\tcart=Cart Truck by Alice", log);

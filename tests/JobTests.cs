@@ -31,8 +31,7 @@ public class JobTests : Play
     [Fact]
     public void UnclaimReleasesAndStopsTheCart()
     {
-        Say("Bob", "!cart claim");
-        Say("Bob", "!cart truck");
+        ToTheTruck("Bob");
         Run(1f);
         Say("Bob", "!cart u");
         Vector3 released = CartAt;
@@ -104,8 +103,7 @@ public class JobTests : Play
     [Fact]
     public void StopHaltsTheCartAndKeepsTheClaim()
     {
-        Say("Bob", "!cart claim");
-        Say("Bob", "!cart truck");
+        ToTheTruck("Bob");
         Run(1.5f);
         Say("Bob", "!cart stop");
         Vector3 stopped = CartAt;
@@ -159,8 +157,7 @@ public class JobTests : Play
     {
         ItemGun inCart = Host.New<ItemGun>("Gun", Vector3.zero), outside = Host.New<ItemGun>("Other Gun", new Vector3(30f, 0f, 0f));
         inCart.transform.SetParent(Cart.inCart, false);
-        Say("Alice", "!cart claim");
-        Say("Alice", "!cart truck");
+        ToTheTruck("Alice");
         Run(1f);
         inCart.Misfire();
         Assert.DoesNotContain("[gun] misfire", Out);

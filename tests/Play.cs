@@ -40,6 +40,11 @@ public abstract class Play
     protected static string Screen => TruckScreenText.instance.textMesh.text;
     protected static void Say(string nickName, string text) => Host.Say(nickName, text);
     protected static void Run(float seconds) => Simulation.Run(seconds);
+    protected static void ToTheTruck(string nickName)
+    {
+        Say(nickName, "!cart claim");
+        Say(nickName, "!cart truck");
+    }
     protected static void Clear() => Loaded.Output.GetStringBuilder().Clear();
 
     protected static PhysGrabCart Cart => UnityEngine.Object.FindObjectsOfType<PhysGrabCart>().First(c => !c.isSmallCart);

@@ -89,8 +89,7 @@ public class ClaimTests : Play
         Say("Alice", "!cart truck");
         Assert.Contains("refused for Alice: no claimed cart", Out);
         Run(2f);
-        Say("Alice", "!cart claim");
-        Say("Alice", "!cart truck");
+        ToTheTruck("Alice");
         Assert.Contains("cart 'Second Cart' claimed by Alice", Out);
         Assert.Contains("cart -> Truck for Alice", Out);
     }
@@ -99,8 +98,7 @@ public class ClaimTests : Play
     public void TakingACartOverHaltsIt()
     {
         Cfg.CartOverrideClaims.Value = true;
-        Say("Alice", "!cart claim");
-        Say("Alice", "!cart truck");
+        ToTheTruck("Alice");
         Run(1f);
         Say("Bob", "!cart claim");
         Vector3 taken = CartAt;
