@@ -26,6 +26,12 @@ public class JobTests : Play
         Say("Bob", "!cart claim");
         Assert.Contains("[chat] Bob: Cart taken from Alice", Out);
         Assert.Equal(Host.Avatar("Bob"), CartClaims.OwnerOf(Cart.GetComponent<CartPilotController>()));
+
+        Host.Cart("Second Cart", new Vector3(-2f, 0f, -16f), false);
+        Run(2f);
+        Say("Bob", "!cart claim");
+        Assert.Contains("cart 'Second Cart' claimed by Bob", Out);
+        Assert.Null(CartClaims.OwnerOf(Cart.GetComponent<CartPilotController>()));
     }
 
     [Fact]

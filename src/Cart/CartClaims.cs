@@ -32,6 +32,8 @@ namespace PrivoNex.Cart
                     return Result.Taken;
                 cart.Halt();
             }
+            // A cart the requester held before is released, so they hold one cart only.
+            Release(requester);
             Owners[cart] = requester;
             return owner != null ? Result.Overrode : Result.Claimed;
         }
