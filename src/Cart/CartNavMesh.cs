@@ -127,6 +127,8 @@ namespace PrivoNex.Cart
                 // Rebuild then creates new NavMeshData, and Ready stays false until every layer
                 // has data again.
                 foreach (var l in Layers) l.Data = null; // unusable while the rebuild runs
+                // Link ends sit a layer radius back from each gap, so they are sampled again.
+                linksResolved = false;
                 // Sources and bounds are sampled once per bake; later rebuilds reuse them.
                 baseSources = CollectSources(surface);
                 // CollectObjects.All bakes inside the surface's own box; Abs keeps a negative size

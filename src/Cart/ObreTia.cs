@@ -96,10 +96,10 @@ namespace PrivoNex.Cart
             if (chord.magnitude > 0.5f && Vector3.Angle(travel, chord) > 45f)
                 travel = chord.normalized;
             Vector3 side = Vector3.Cross(Vector3.up, travel);
-            // A side with no navmesh edge within 6 m counts as 0. Example: toN 0.6, toP 1.4 moves
+            // A side with no navmesh edge within 6 m counts as 6. Example: toN 0.6, toP 1.4 moves
             // the centre 0.4 m toward +side.
-            float toN = NavMesh.Raycast(mid, mid - side * 6f, out NavMeshHit nHit, f) ? nHit.distance : 0f;
-            float toP = NavMesh.Raycast(mid, mid + side * 6f, out NavMeshHit pHit, f) ? pHit.distance : 0f;
+            float toN = NavMesh.Raycast(mid, mid - side * 6f, out NavMeshHit nHit, f) ? nHit.distance : 6f;
+            float toP = NavMesh.Raycast(mid, mid + side * 6f, out NavMeshHit pHit, f) ? pHit.distance : 6f;
             Vector3 center = mid + side * ((toP - toN) * 0.5f);
 
             float Along(Vector3 p) => Vector3.Dot(PathPlanner.Flat(p - center), travel);

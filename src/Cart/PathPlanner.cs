@@ -99,17 +99,17 @@ internal static class PathPlanner
             // Runs after Densify because it works on waypoints, not corners.
             StairsRewriter.Rewrite(path, shape, usedFilter);
 
-            // On rejection no Path is set, and FailPoint is the midpoint of the blocked segment.
-            if (!ValidateAndRepair(path, shape, usedFilter, out var failAt, out var tooNarrow)) { r.Error = $"segment blocked for a cart this size near {failAt}"; r.FailPoint = failAt; r.TooNarrow = tooNarrow; return r; }
-
-            // Runs last, so waypoints inserted by repairs are marked too.
-            MarkChokes(path, shape, usedFilter);
-
             // Close the gap between the cart and the mesh start with a straight leg.
             var gap = Flat(path[0].Pos - from);
             // A gap of 0.3m or less is left alone. Longer legs start at the cart itself, which the
             // validator skips when under 1.5m.
             if (gap.magnitude > StepClearance) path.Insert(0, new Waypoint(from));
+
+            // On rejection no Path is set, and FailPoint is the midpoint of the blocked segment.
+            if (!ValidateAndRepair(path, shape, usedFilter, out var failAt, out var tooNarrow)) { r.Error = $"segment blocked for a cart this size near {failAt}"; r.FailPoint = failAt; r.TooNarrow = tooNarrow; return r; }
+
+            // Runs last, so waypoints inserted by repairs are marked too.
+            MarkChokes(path, shape, usedFilter);
             r.Path = path;
         }
         return r;

@@ -63,6 +63,7 @@ namespace PrivoNex.Patches
         {
             try
             {
+                if (!HostAuthority.MustRun) return false;
                 var q = Cfg.TaxmanQuietSeconds;
                 if (q == null || q.Value <= 0f) return false;
                 return Time.timeSinceLevelLoad < q.Value;
