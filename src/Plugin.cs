@@ -2,13 +2,9 @@ using System;
 using BepInEx;
 using BepInEx.Logging;
 using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
 using PrivoNex.Cart;
 using PrivoNex.Chat;
 using PrivoNex.Net;
-using PrivoNex.Patches;
-using UnityEngine;
 
 namespace PrivoNex
 {

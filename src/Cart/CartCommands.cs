@@ -1,5 +1,4 @@
 using PrivoNex.Chat;
-using UnityEngine;
 
 namespace PrivoNex.Cart
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text;
-using BepInEx.Logging;
 using PrivoNex.Chat;
 using Photon.Pun;
 using Photon.Realtime;

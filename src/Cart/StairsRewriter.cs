@@ -1,14 +1,6 @@
-using BepInEx;
-using BepInEx.Logging;
-using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
-using System;
 using System.Collections.Generic;
-using TMPro;
 using UnityEngine;
 using UnityEngine.AI;
-using Object = UnityEngine.Object;
 
 namespace PrivoNex.Cart
 {

@@ -1,5 +1,4 @@
 using System;
-using Photon.Pun;
 
 namespace PrivoNex.Chat
 {

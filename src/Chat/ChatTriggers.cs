@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Photon.Pun;
-using Photon.Realtime;
 
 namespace PrivoNex.Chat
 {

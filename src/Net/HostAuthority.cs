@@ -1,6 +1,5 @@
 using System;
 using Photon.Pun;
-using Photon.Realtime;
 
 namespace PrivoNex.Net
 {

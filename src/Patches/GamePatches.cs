@@ -1,6 +1,5 @@
 using HarmonyLib;
 using Photon.Pun;
-using Photon.Realtime;
 using PrivoNex.Cart;
 using PrivoNex.Chat;
 using PrivoNex.Net;
