@@ -109,7 +109,7 @@ namespace PrivoNex.Cart
             var surface = GameSurface();
             if (surface == null || surface.navMeshData == null) return false;
             // Extra clearance for the comfortable layer.
-            float extra = 0.35f;
+            float extra = Cfg.PreferredExtraClearance;
             // A new game NavMeshData object or a changed radius means a full rebake.
             if (surface.navMeshData != bakedFromGameData
                 || !Mathf.Approximately(radius, bakedRadius) || !Mathf.Approximately(extra, bakedExtra))

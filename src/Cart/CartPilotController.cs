@@ -227,7 +227,7 @@ namespace PrivoNex.Cart
         // Main control loop
         // ------------------------------------------------------------------
 
-        private float CartRadius => Shape.HalfWidth + 0.15f;
+        private float CartRadius => Shape.HalfWidth + Cfg.ClearanceMargin;
 
         private void SetState(State s)
         {
@@ -1497,6 +1497,6 @@ namespace PrivoNex.Cart
         /// Casts from 1.8m above p and finds floor down to 1m below the expected level.
         /// </summary>
         private static bool Floor(Vector3 p, float expectedDrop) =>
-            Physics.Raycast(p + Vector3.up * 1.8f, Vector3.down, 1.8f + expectedDrop + 1f, FloorMask, QueryTriggerInteraction.Ignore);
+            Physics.Raycast(p + Vector3.up * 1.8f, Vector3.down, 1.8f + expectedDrop + MaxDrop, FloorMask, QueryTriggerInteraction.Ignore);
     }
 }
