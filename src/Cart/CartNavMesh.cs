@@ -207,23 +207,23 @@ namespace PrivoNex.Cart
                     // key whichever way they wind it.
                     var e = va.x < vb.x || (va.x == vb.x && (va.y < vb.y || (va.y == vb.y && va.z < vb.z)))
                         ? (va, vb) : (vb, va);
-                    if (edges.TryGetValue(e, out var t2)) edges[e] = (t2.a, t2.b, t2.opp, t2.n + 1);
+                    if (edges.TryGetValue(e, out var found)) edges[e] = (found.a, found.b, found.opp, found.n + 1);
                     else edges[e] = (a, b, opp, 1);
                 }
             }
             // Samples along each boundary edge, probing outward away from the triangle.
-            foreach (var kv in edges.Values)
+            foreach (var edge in edges.Values)
             {
                 // Only one triangle uses this edge, so it borders open space.
-                if (kv.n != 1) continue; // boundary edges only
-                var p0 = verts[kv.a];
-                var flat = PathPlanner.Flat(verts[kv.b] - p0);
+                if (edge.n != 1) continue; // boundary edges only
+                var p0 = verts[edge.a];
+                var flat = PathPlanner.Flat(verts[edge.b] - p0);
                 float len = flat.magnitude;
                 if (len < 0.05f) continue;
                 flat /= len;
                 var cross = Vector3.Cross(Vector3.up, flat);
                 // point away from the triangle's far vertex (winding-agnostic)
-                if (Vector3.Dot(cross, PathPlanner.Flat(verts[kv.opp] - p0)) > 0) cross = -cross;
+                if (Vector3.Dot(cross, PathPlanner.Flat(verts[edge.opp] - p0)) > 0) cross = -cross;
                 // The first sample is at min(0.5, len/2), then every 1 m: a 3 m edge is probed at
                 // 0.5, 1.5 and 2.5; a 0.6 m edge only at 0.3.
                 float step = Mathf.Min(0.5f, len * 0.5f);

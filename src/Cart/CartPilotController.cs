@@ -501,8 +501,8 @@ namespace PrivoNex.Cart
             }
 
             // Whether the route actually ends at the goal.
-            var back = PathPlanner.Flat(path[path.Count - 1].Pos - goal);
-            bool atGoal = back.magnitude < 1f;
+            var endToGoal = PathPlanner.Flat(path[path.Count - 1].Pos - goal);
+            bool atGoal = endToGoal.magnitude < 1f;
 
             // When the route ends at the goal, stop at arriveDistance. A route that ends short
             // runs to within 0.5m of its end.
@@ -546,9 +546,9 @@ namespace PrivoNex.Cart
                     return;
                 }
 
-                Vector3 node = PathPlanner.Flat(goal - transform.position);
+                Vector3 toGoal = PathPlanner.Flat(goal - transform.position);
                 // The route ran out more than arriveDistance+1 short of the goal.
-                if (node.magnitude > arriveDistance + 1f)
+                if (toGoal.magnitude > arriveDistance + 1f)
                 {
                     Plugin.Log.LogInfo($"Cart '{name}' route ended {PathPlanner.Flat(goal - transform.position).magnitude:F1}m from target.");
                     Notify("can't get any closer, stopped");
@@ -651,16 +651,16 @@ namespace PrivoNex.Cart
                 s, Mathf.Min(s, Cfg.CornerSpeed), Mathf.Clamp01(corner / 90f));
 
             // Room 0 halves the speed; Room 2 or more leaves it unchanged.
-            float our = cornerSpeed * Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(path[seg].Room * 0.5f));
+            float speed = cornerSpeed * Mathf.Lerp(0.5f, 1f, Mathf.Clamp01(path[seg].Room * 0.5f));
 
-            if (stairs) our = Mathf.Min(our, Cfg.StairsSpeed);
-            if (DoorNear(2.5f)) our = Mathf.Min(our, Cfg.DoorSpeed);
+            if (stairs) speed = Mathf.Min(speed, Cfg.StairsSpeed);
+            if (DoorNear(2.5f)) speed = Mathf.Min(speed, Cfg.DoorSpeed);
 
             // Braking limit from v² = 2·a·d with a = 2 m/s², plus 0.3. E.g. 1m beyond
             // arriveDistance gives 2.3 m/s.
-            our = Mathf.Min(our, Mathf.Sqrt(4f * Mathf.Max(0f, remaining - arriveDistance)) + ProbeLift);
+            speed = Mathf.Min(speed, Mathf.Sqrt(4f * Mathf.Max(0f, remaining - arriveDistance)) + ProbeLift);
             // The result never drops below min(MinSpeed, 0.5).
-            return Mathf.Max(our, Mathf.Min(Cfg.MinSpeed, 0.5f));
+            return Mathf.Max(speed, Mathf.Min(Cfg.MinSpeed, 0.5f));
         }
 
         private void StairsAssist()
@@ -679,10 +679,10 @@ namespace PrivoNex.Cart
             // Optional lift, scaled by the weight of the cart and its load.
             if (Cfg.StairsUpAssist <= 0f) return;
             // Mass of the cart plus its items. With an assist of 1, the force equals their weight.
-            float tonnes = rb.mass;
+            float mass = rb.mass;
             foreach (PhysGrabObject item in cart.itemsInCart)
-                if (item != null && item.rb != null) tonnes += item.rb.mass;
-            rb.AddForce(Vector3.up * (Cfg.StairsUpAssist * tonnes * -Physics.gravity.y));
+                if (item != null && item.rb != null) mass += item.rb.mass;
+            rb.AddForce(Vector3.up * (Cfg.StairsUpAssist * mass * -Physics.gravity.y));
         }
 
         // ------------------------------------------------------------------
@@ -701,10 +701,10 @@ namespace PrivoNex.Cart
             for (int i = from; i < to; i++)
             {
                 var a = PathPlanner.Flat(path[i].Pos);
-                var seg2 = PathPlanner.Flat(path[i + 1].Pos) - a;
-                float t = seg2.sqrMagnitude > 0f
-                    ? Mathf.Clamp01(Vector3.Dot(pos - a, seg2) / seg2.sqrMagnitude) : 0f;
-                float d = (a + seg2 * t - pos).magnitude;
+                var span = PathPlanner.Flat(path[i + 1].Pos) - a;
+                float t = span.sqrMagnitude > 0f
+                    ? Mathf.Clamp01(Vector3.Dot(pos - a, span) / span.sqrMagnitude) : 0f;
+                float d = (a + span * t - pos).magnitude;
                 if (d < best) { best = d; seg = i; segT = t; }
             }
             offPath = best;
@@ -925,10 +925,10 @@ namespace PrivoNex.Cart
 
             // Look further the faster the cart goes.
             Vector3 vel = rb.velocity;
-            float nv = new Vector2(vel.x, vel.z).magnitude;
+            float speed = new Vector2(vel.x, vel.z).magnitude;
             // Stopping distance at about 3 m/s². E.g. at 3 m/s the probe reaches 2.1m past the
             // body.
-            float look = 0.6f + nv * nv / 6f;
+            float look = 0.6f + speed * speed / 6f;
 
             if (Probe(travel, Shape.HalfLength + look, out Vector3 hitPos, out string what))
             { EnterYield(hitPos, what); return true; }
@@ -976,15 +976,15 @@ namespace PrivoNex.Cart
             // sampled.
             for (float ahead = 2f; ahead <= stop; ahead += 1.5f)
             {
-                Vector3 at2 = PointAhead(ahead);
+                Vector3 point = PointAhead(ahead);
                 // The sphere's bottom sits 0.3m above the path.
-                Vector3 c = at2 + Vector3.up * (ProbeLift + r);
+                Vector3 c = point + Vector3.up * (ProbeLift + r);
 
                 int n = Physics.OverlapSphereNonAlloc(c, r, Overlaps, BlockerMask, QueryTriggerInteraction.Ignore);
                 for (int i = 0; i < n; i++)
                 {
                     if (IgnoreCollider(Overlaps[i])) continue;
-                    at = at2;
+                    at = point;
                     what = Describe(Overlaps[i]);
                     return true;
                 }
@@ -1404,7 +1404,7 @@ namespace PrivoNex.Cart
                 if (c.attachedRigidbody == rb || c.transform.IsChildOf(transform)) continue;
                 PhysGrabObject obj = c.GetComponentInParent<PhysGrabObject>();
                 if (obj != null && cart.itemsInCart.Contains(obj)) continue;
-                UnityEngine.Object key = c.attachedRigidbody != null ? (UnityEngine.Object)c.attachedRigidbody : c;
+                UnityEngine.Object key = c.attachedRigidbody != null ? c.attachedRigidbody : c;
                 if (!seen.Add(key)) continue;
                 Vector3 closest = c.bounds.ClosestPoint(transform.position);
                 sb.Append($"{Describe(c)}{(IsPushableItem(c) ? "(push)" : "")}{(IgnoreCollider(c) ? "(ignored)" : "")}@{PathPlanner.Flat(closest - transform.position).magnitude:F1},");

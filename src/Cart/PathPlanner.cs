@@ -41,7 +41,7 @@ internal static class PathPlanner
             // Starts at MaxValue so the first usable attempt is always taken.
             float partialLeft = float.MaxValue;
 
-            var candidates = new List<(List<Vector3> corners, NavMeshQueryFilter f, string name, float leftover)>();
+            var candidates = new List<(List<Vector3> corners, NavMeshQueryFilter f, string name, float length)>();
             var attempts = new[]
             {
                 (CartNavMesh.ComfortableFilter, "comfortable"),
@@ -74,8 +74,8 @@ internal static class PathPlanner
             {
                 // First candidate whose route length is within 25% plus 4m of the shortest one.
                 float shortest = float.MaxValue;
-                foreach (var c in candidates) shortest = Mathf.Min(shortest, c.leftover);
-                var best = candidates.Find(c => c.leftover <= shortest * 1.25f + 4f);
+                foreach (var c in candidates) shortest = Mathf.Min(shortest, c.length);
+                var best = candidates.Find(c => c.length <= shortest * 1.25f + 4f);
                 raw = best.corners;
                 usedFilter = best.f;
                 usedMeshName = best.name;
@@ -126,7 +126,7 @@ internal static class PathPlanner
     /// Probes start points around the cart for a complete onward route to the goal.
     /// </summary>
     private static void TryStartsAround(Vector3 from, Vector3 goal, NavMeshQueryFilter f, string name,
-        List<(List<Vector3> corners, NavMeshQueryFilter f, string name, float leftover)> candidates)
+        List<(List<Vector3> corners, NavMeshQueryFilter f, string name, float length)> candidates)
     {
         foreach (var rad in new[] { 1.5f, 3f })
             for (int deg = 0; deg < 8; deg++)
@@ -164,12 +164,12 @@ internal static class PathPlanner
         // No mesh backs the straight leg: check it with the cart's hull.
         if (!SegmentClear(end, goal, shape, StepClearance, 0.9f))
         {
-            PathPlanner.Verbose($"Off-mesh finish {end} -> {goal} blocked for the cart's size.");
+            Verbose($"Off-mesh finish {end} -> {goal} blocked for the cart's size.");
             return;
         }
         corners.Add(goal);
         r.Partial = false;
-        PathPlanner.Verbose($"Off-mesh finish: +{d:F1}m straight to {goal}");
+        Verbose($"Off-mesh finish: +{d:F1}m straight to {goal}");
     }
 
     /// <summary>Finds walkable floor on the game mesh at least 1m below the point.</summary>
@@ -331,7 +331,7 @@ internal static class PathPlanner
         // Probe a fan of rays around the blocker to find the nearest surface in any direction.
         const int fan = 36;
         var dists = new Vector3?[fan];
-        int coolIdx = -1; float coolDist = float.MaxValue;
+        int nearestIdx = -1; float nearestDist = float.MaxValue;
         for (int d = 0; d < fan; d++)
         {
             // 36 rays, one every 10 degrees.
@@ -341,10 +341,10 @@ internal static class PathPlanner
             if (Physics.Raycast(pivot, dir, out var h, 2f, WorldMask, QueryTriggerInteraction.Ignore))
             {
                 dists[d] = h.point;
-                if (h.distance < coolDist) { coolDist = h.distance; coolIdx = d; }
+                if (h.distance < nearestDist) { nearestDist = h.distance; nearestIdx = d; }
             }
         }
-        if (coolIdx < 0) return false;
+        if (nearestIdx < 0) return false;
 
         // Pick the nearest hit on the opposite side, outside a cone around the nearest one.
         const int halfCone = 13; // half cone width in rays (~130 deg)
@@ -354,7 +354,7 @@ internal static class PathPlanner
         {
             // Index distance wraps around the circle. For example, rays 35 and 1 are 2 steps
             // apart, not 34.
-            int diff = Mathf.Abs(d - coolIdx) % fan;
+            int diff = Mathf.Abs(d - nearestIdx) % fan;
             if (Mathf.Min(diff, fan - diff) < halfCone) continue;
             if (!dists[d].HasValue) continue;
             var dd = Flat(dists[d].Value - pivot).magnitude;
@@ -363,7 +363,7 @@ internal static class PathPlanner
         if (!opposite.HasValue) return false;
 
         // The opening must be wide enough for the cart at this width scale.
-        var near = dists[coolIdx].Value; var far = opposite.Value;
+        var near = dists[nearestIdx].Value; var far = opposite.Value;
         gap = Flat(far - near).magnitude;
         if (gap < 2f * shape.HalfWidth * widthScale) return false;
 

@@ -117,14 +117,14 @@ namespace PrivoNex.Cart
             }
             // Measured-span sanity: if the span is too short for the rise, fall back
             // to the run's endpoints; if that is still too short, only flag the run.
-            float rise0 = Mathf.Abs(runEnd.y - runStart.y);
+            float rise = Mathf.Abs(runEnd.y - runStart.y);
             // Example: a 2 m rise needs at least 1.6 m of span.
-            if (topAlong - footAlong < rise0 * 0.8f)
+            if (topAlong - footAlong < rise * 0.8f)
             {
                 footAlong = Along(runStart);
                 topAlong = Along(runEnd);
             }
-            if (topAlong - footAlong < rise0 * 0.8f) { Flag(path, s, e); return; }
+            if (topAlong - footAlong < rise * 0.8f) { Flag(path, s, e); return; }
 
             // The wrapper spans the run plus entry/exit along the axis; neighbouring
             // waypoints inside it are replaced together with the run.
@@ -195,7 +195,7 @@ namespace PrivoNex.Cart
             if (rs > re) return;
             path.RemoveRange(rs, re - rs + 1);
             path.InsertRange(rs, written);
-            PathPlanner.Verbose($"Stairs {(runEnd.y > runStart.y ? "up" : "down")}: {written.Count} centered waypoints, rise {rise0:F1}m, run {topAlong - footAlong:F1}m");
+            PathPlanner.Verbose($"Stairs {(runEnd.y > runStart.y ? "up" : "down")}: {written.Count} centered waypoints, rise {rise:F1}m, run {topAlong - footAlong:F1}m");
         }
 
         // Uphill direction of the ground around the run's midpoint: 24-direction

@@ -192,16 +192,15 @@ namespace PrivoNex.Chat
             keyword = null;
             args = Array.Empty<string>();
 
-            string prefix = Prefix;
             string t = text.Trim();
             // At least one character must follow the prefix, so "!" alone is not a command.
             // Example: "  !Cart  claim now " gives keyword "cart" and args ["claim", "now"].
-            if (t.Length <= prefix.Length || !t.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+            if (t.Length <= Prefix.Length || !t.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase))
                 return false;
 
             // Only spaces separate tokens, and runs of spaces collapse. Args keep their original
             // case; only the keyword is lower-cased.
-            string[] tokens = t.Substring(prefix.Length).Trim()
+            string[] tokens = t.Substring(Prefix.Length).Trim()
                                .Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             if (tokens.Length == 0) return false;
 
